@@ -21,6 +21,8 @@ public enum Mods
     Ctrl  = 2,
     Shift = 4,
     Alt   = 8,
+    /// <summary>Set on key events while the mouse is moving; not part of any gesture.</summary>
+    MouseMove = 16,
 }
 
 /// <summary>Bir tuş kombinasyonu. Ayarlar/UI için canonical form: "Fener+Ctrl+F".</summary>
