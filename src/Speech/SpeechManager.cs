@@ -201,7 +201,7 @@ public sealed class SpeechManager : IDisposable
                     if (interrupt) Cancel();
                     var gen = Interlocked.Read(ref _generation);
                     Spoken?.Invoke(name);
-                    if (_settings.SpeechMode == SpeechMode.Speech)
+                    if (_settings.SpeechMode == SpeechMode.Talk)
                         Post(ct => SpeakNow(name, ct, pitchOverride: Math.Min(100, _settings.Pitch + 30)), gen);
                 }
                 else

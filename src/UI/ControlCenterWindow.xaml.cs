@@ -149,8 +149,8 @@ namespace Fener.UI
             // Checking the box always restores Full mode, even if Beeps was in use before.
             // UpdateStatus then picks up the change through PropertyChanged, and only turning
             // speech on is announced.
-            _host.Settings.SpeechMode = SpeechToggle.IsChecked == true ? SpeechMode.Full : SpeechMode.Off;
-            if (_host.Settings.SpeechMode == SpeechMode.Full)
+            _host.Settings.SpeechMode = SpeechToggle.IsChecked == true ? SpeechMode.Talk : SpeechMode.Off;
+            if (_host.Settings.SpeechMode == SpeechMode.Talk)
                 _host.Speech.Speak("konuşma açık", true);
         }
 

@@ -65,7 +65,7 @@ public partial class SpeechViewerWindow : Window
     private void Copy_Click(object sender, RoutedEventArgs e)
     {
         Clipboard.SetText(string.Join(Environment.NewLine, _lines.Select(l => $"{l.Time}  {l.Text}")));
-        _host.Speech.Speak("kopyalandı", force: true);
+        _host.Speech.Speak("kopyalandı", interrupt: true);
     }
 
     private void Clear_Click(object sender, RoutedEventArgs e)

@@ -63,7 +63,7 @@ public sealed class TrayIcon : IDisposable
 
         if (settings.SpeechMode == SpeechMode.Talk)
         {
-            _host.Speech.Speak("konuşma açık", force: true);
+            _host.Speech.Speak("konuşma açık", interrupt: true);
         }
     }
 

@@ -277,7 +277,7 @@ public partial class WelcomeWindow : Window
         {
             try
             {
-                await VoiceDownloader.DownloadAsync(voiceId, progress);
+                await VoiceDownloader.DownloadAsync(voiceId, progress, CancellationToken.None);
                 // Settings, engine reload and text are changed through the dispatcher because this
                 // code runs on a pool thread.
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
