@@ -81,9 +81,9 @@ public sealed class AccessibilityService : IDisposable
         _speech = speech;
         _describer = new ElementDescriber(settings);
         // Background, so the thread does not keep the process alive; the apartment state must be
-        // set before Start.
+        // set before Start. Outside Windows there are no apartments and the request is declined.
         _thread = new Thread(Run) { IsBackground = true, Name = "Fener.UIA" };
-        _thread.SetApartmentState(ApartmentState.MTA);
+        _thread.TrySetApartmentState(ApartmentState.MTA);
         _thread.Start();
     }
 
