@@ -3,13 +3,16 @@
  * Paths.NativeDir the Windows names that EspeakNative loads, as links to Debian's libespeak-ng.
  */
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using Fener.Core;
 
 namespace Fener.Tests;
 
 internal static class TestSetup
 {
-    private const string DebianLib = "/usr/lib/x86_64-linux-gnu";
+    /// <summary>Debian's multiarch folder for this machine: x86_64-linux-gnu or aarch64-linux-gnu.</summary>
+    private static readonly string DebianLib = RuntimeInformation.ProcessArchitecture == Architecture.Arm64
+        ? "/usr/lib/aarch64-linux-gnu" : "/usr/lib/x86_64-linux-gnu";
 
     [ModuleInitializer]
     internal static void Init()
