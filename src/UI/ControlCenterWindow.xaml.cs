@@ -114,7 +114,10 @@ namespace Fener.UI
                 item.Focus();
         }
 
-        /// <summary>Ctrl+Tab / Ctrl+Shift+Tab sayfa değiştirir, F6 gruplar arasında geçer, Enter kapatır.</summary>
+        /// <summary>
+        /// Ctrl+Tab / Ctrl+Shift+Tab sayfa değiştirir, F6 gruplar arasında geçer, Enter kapatır;
+        /// açılır listelerde ve sayfadaki listelerin öğelerinde Enter'a dokunmaz.
+        /// </summary>
         private void OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
             bool ctrl = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
@@ -138,9 +141,11 @@ namespace Fener.UI
             }
             else if (e.Key == Key.Enter)
             {
-                // Açılır listelerde Enter seçimi onaylar; başka her yerde pencereyi kapatır.
+                // Açılır listelerde Enter seçimi onaylar, sayfadaki bir listede sayfaya bırakılır;
+                // başka her yerde (gezinti listesi de) pencereyi kapatır.
                 var focus = Keyboard.FocusedElement;
-                if (focus is not ComboBox && focus is not ComboBoxItem) { Close(); e.Handled = true; }
+                if (focus is not ComboBox && focus is not ComboBoxItem && !(focus is ListBoxItem && PageHost.IsKeyboardFocusWithin))
+                { Close(); e.Handled = true; }
             }
         }
 
