@@ -1,7 +1,7 @@
 /*
  * Turns text into 16-bit PCM with a VITS ONNX voice model. SelectVoice finds the model and its
- * JSON config, then reads the sample rate, inference scales and phoneme-to-id map. It opens an
- * InferenceSession and runs a warm-up. Synthesize splits text into sentences and phonemizes each
+ * JSON config, opens an InferenceSession, then reads the sample rate, inference scales and
+ * phoneme-to-id map, and runs a warm-up. Synthesize splits text into sentences and phonemizes each
  * through EspeakNative, then maps the phonemes to ids with ToIds, runs Infer and trims silence.
  * Audio for short sentences is kept in a least-recently-used cache keyed by voice, rate and text,
  * and the cache is emptied when a voice is loaded. Synthesize yields nothing until SelectVoice has
@@ -85,16 +85,17 @@ public sealed class PiperEngine : ISpeechEngine
         if (!EspeakNative.EnsureInitialized()) return false;
         try
         {
-            LoadConfig(modelPath + ".json");
-            var opts = new SessionOptions
+            using var opts = new SessionOptions
             {
                 GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL,
                 ExecutionMode = ExecutionMode.ORT_SEQUENTIAL,
                 IntraOpNumThreads = Math.Max(1, Environment.ProcessorCount / 2),
             };
-            // The new session is built before the old one is disposed, so a failing load leaves
-            // the previous session usable.
+            // The new session and config are loaded before the old session is disposed, so a
+            // failing load leaves the previous session usable with its own config.
             var newSession = new InferenceSession(modelPath, opts);
+            try { LoadConfig(modelPath + ".json"); }
+            catch { newSession.Dispose(); throw; }
             _session?.Dispose();
             _session = newSession;
             _hasSid = newSession.InputMetadata.ContainsKey("sid");
@@ -120,18 +121,20 @@ public sealed class PiperEngine : ISpeechEngine
         using var doc = JsonDocument.Parse(File.ReadAllText(jsonPath, Encoding.UTF8));
         var root = doc.RootElement;
         // sample_rate is required; if it is missing, GetProperty throws and SelectVoice returns
-        // false.
-        _sampleRate = root.GetProperty("audio").GetProperty("sample_rate").GetInt32();
+        // false. Fields change only once the whole config has been read.
+        var sampleRate = root.GetProperty("audio").GetProperty("sample_rate").GetInt32();
+        float noiseScale = _noiseScale, lengthScale = _lengthScale, noiseW = _noiseW;
         if (root.TryGetProperty("inference", out var inf))
         {
-            if (inf.TryGetProperty("noise_scale", out var ns)) _noiseScale = ns.GetSingle();
-            if (inf.TryGetProperty("length_scale", out var ls)) _lengthScale = ls.GetSingle();
-            if (inf.TryGetProperty("noise_w", out var nw)) _noiseW = nw.GetSingle();
+            if (inf.TryGetProperty("noise_scale", out var ns)) noiseScale = ns.GetSingle();
+            if (inf.TryGetProperty("length_scale", out var ls)) lengthScale = ls.GetSingle();
+            if (inf.TryGetProperty("noise_w", out var nw)) noiseW = nw.GetSingle();
         }
         var map = new Dictionary<string, long[]>();
         // Each JSON key is a phoneme and its value is an array of ids.
         foreach (var p in root.GetProperty("phoneme_id_map").EnumerateObject())
             map[p.Name] = p.Value.EnumerateArray().Select(x => x.GetInt64()).ToArray();
+        (_sampleRate, _noiseScale, _lengthScale, _noiseW) = (sampleRate, noiseScale, lengthScale, noiseW);
         _idMap = map;
     }
 
