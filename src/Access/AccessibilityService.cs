@@ -218,13 +218,15 @@ public sealed class AccessibilityService : IDisposable
         {
             switch (e.KeyName)
             {
-                // Each shortcut is announced after the default delay and returns, so Ctrl
-                // shortcuts skip typing echo and caret tracking; the Shift variants fall through.
+                // Each shortcut is announced after the default delay. Copy and select all return,
+                // so they skip typing echo and caret tracking; cut, paste, undo and redo change the
+                // text, so they go on to caret tracking, which refreshes the cache for Backspace.
+                // The Shift variants fall through.
                 case "C" when !shift: Delayed(() => _speech.Speak("kopyalandı")); return;
-                case "X" when !shift: Delayed(() => _speech.Speak("kesildi")); return;
-                case "V" when !shift: Delayed(() => _speech.Speak("yapıştırıldı")); return;
-                case "Z" when !shift: Delayed(() => _speech.Speak("geri alındı")); return;
-                case "Y" when !shift: Delayed(() => _speech.Speak("yinelendi")); return;
+                case "X" when !shift: Delayed(() => _speech.Speak("kesildi")); break;
+                case "V" when !shift: Delayed(() => _speech.Speak("yapıştırıldı")); break;
+                case "Z" when !shift: Delayed(() => _speech.Speak("geri alındı")); break;
+                case "Y" when !shift: Delayed(() => _speech.Speak("yinelendi")); break;
                 // The focus is checked after the delay, so "tümü seçildi" is spoken only when the
                 // focused control is editable.
                 case "A" when !shift: Delayed(() => { if (IsEditable(Focused())) _speech.Speak("tümü seçildi"); }); return;
