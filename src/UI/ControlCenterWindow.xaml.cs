@@ -116,7 +116,7 @@ namespace Fener.UI
 
         /// <summary>
         /// Ctrl+Tab / Ctrl+Shift+Tab sayfa değiştirir, F6 gruplar arasında geçer, Enter kapatır;
-        /// açılır listelerde ve sayfadaki listelerin öğelerinde Enter'a dokunmaz.
+        /// açılır listelerde, düğmelerde ve sayfadaki listelerin öğelerinde Enter'a dokunmaz.
         /// </summary>
         private void OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
@@ -141,10 +141,11 @@ namespace Fener.UI
             }
             else if (e.Key == Key.Enter)
             {
-                // Açılır listelerde Enter seçimi onaylar, sayfadaki bir listede sayfaya bırakılır;
-                // başka her yerde (gezinti listesi de) pencereyi kapatır.
+                // Açılır listelerde Enter seçimi onaylar, düğmede düğmeye basar, sayfadaki bir listede
+                // sayfaya bırakılır; başka her yerde (gezinti listesi de) pencereyi kapatır.
                 var focus = Keyboard.FocusedElement;
-                if (focus is not ComboBox && focus is not ComboBoxItem && !(focus is ListBoxItem && PageHost.IsKeyboardFocusWithin))
+                if (focus is not ComboBox && focus is not ComboBoxItem && focus is not Button
+                    && !(focus is ListBoxItem && PageHost.IsKeyboardFocusWithin))
                 { Close(); e.Handled = true; }
             }
         }
