@@ -33,6 +33,9 @@ namespace Fener.UI
         public string Description { get => (string)GetValue(DescriptionProperty); set => SetValue(DescriptionProperty, value); }
         public string Glyph { get => (string)GetValue(GlyphProperty); set => SetValue(GlyphProperty, value); }
 
+        /// <summary>The header last written as the control's automation name.</summary>
+        private string? _appliedName;
+
         private static void OnTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
             => ((SettingCard)d).ApplyAutomation();
 
@@ -50,10 +53,11 @@ namespace Fener.UI
             // Panellerde ilk denetime, değilse kendisine yaz.
             if (obj is Panel panel)
                 obj = panel.Children.OfType<Control>().FirstOrDefault() ?? (DependencyObject)panel;
-            // An automation name that is already set is never overwritten, so a name given in
-            // markup wins over the header.
-            if (string.IsNullOrEmpty(AutomationProperties.GetName(obj)))
-                AutomationProperties.SetName(obj, Header);
+            // A name given in markup is never overwritten, so it wins over the header; a name
+            // that came from an earlier header follows the header when it changes.
+            var name = AutomationProperties.GetName(obj);
+            if (string.IsNullOrEmpty(name) || name == _appliedName)
+                AutomationProperties.SetName(obj, _appliedName = Header);
             // An empty description leaves any existing help text as it is.
             if (!string.IsNullOrEmpty(Description))
                 AutomationProperties.SetHelpText(obj, Description);
