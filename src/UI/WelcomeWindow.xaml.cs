@@ -4,7 +4,8 @@
  * controls, and GoTo(0) runs on Loaded. Each Next click writes that step's choice into the host
  * settings before GoTo advances, and the last step saves the store and closes the window. Choosing
  * the natural voice without its model starts a background download that reports progress on the
- * last page and switches the engine only once the download has finished.
+ * last page and switches the engine only once the download has finished, if that card is still
+ * chosen.
  */
 using System.Windows;
 using Fener.Core;
@@ -279,12 +280,16 @@ public partial class WelcomeWindow : Window
             {
                 await VoiceDownloader.DownloadAsync(voiceId, progress, CancellationToken.None);
                 // Settings, engine reload and text are changed through the dispatcher because this
-                // code runs on a pool thread.
+                // code runs on a pool thread. The engine switches only if the natural voice is
+                // still the card chosen, so a voice picked after going Back is kept.
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    host.Settings.PiperVoice = voiceId;
-                    host.Settings.Engine = SpeechEngineKind.Piper;
-                    host.Speech.ReloadEngine();
+                    if (ChosenEngine == SpeechEngineKind.Piper)
+                    {
+                        host.Settings.PiperVoice = voiceId;
+                        host.Settings.Engine = SpeechEngineKind.Piper;
+                        host.Speech.ReloadEngine();
+                    }
                     DownloadText.Text = "Doğal ses hazır.";
                 });
                 host.Speech.Speak("Doğal Türkçe ses hazır.", interrupt: false);
