@@ -253,9 +253,9 @@ public sealed class SpeechManager : IDisposable
         // Asynchronous continuations keep the awaiting caller from running on the speech thread.
         var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         // The queue is first-in, first-out, so this marker runs after every earlier job of that
-        // generation; if the generation has moved on, the marker is skipped and the timeout ends
-        // the wait.
-        Post(_ => tcs.TrySetResult(true), generation);
+        // generation. It is a control job, so it is never skipped: if the generation has moved
+        // on, the check below returns false as soon as it runs.
+        Post(_ => tcs.TrySetResult(true), -1);
         // İş kesilirse/atlanırsa takılmasın diye zaman aşımı.
         if (await Task.WhenAny(tcs.Task, Task.Delay(60000)) != tcs.Task || Interlocked.Read(ref _generation) != generation)
             return false;
