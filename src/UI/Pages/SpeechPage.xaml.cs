@@ -51,8 +51,8 @@ public partial class SpeechPage : UserControl
     private readonly FenerHost _host;
     private readonly ObservableCollection<VoiceItem> _voices = new();
     /// <summary>
-    /// One source per download run; cancelling it on Unloaded ends a download still in progress
-    /// when the page goes away.
+    /// One source for every download the page starts; cancelling it on Unloaded ends all downloads
+    /// still in progress when the page goes away.
     /// </summary>
     private CancellationTokenSource? _downloadCts;
 
@@ -243,7 +243,7 @@ public partial class SpeechPage : UserControl
         // nothing.
         if (!item.Installed && kind == SpeechEngineKind.Piper)
         {
-            _downloadCts = new CancellationTokenSource();
+            _downloadCts ??= new CancellationTokenSource();
             item.Downloading = true;
             item.Status = "İndiriliyor";
             UpdateAction();
