@@ -180,7 +180,7 @@ internal static class EspeakNative
             // OnSynth, so the list is complete, or cut short by abort, when ToArray runs. The size
             // passed includes the NUL.
             espeak_Synth(bytes, (UIntPtr)bytes.Length, 0, POS_CHARACTER, 0,
-                         (uint)0x01 /*espeakCHARS_UTF8*/, IntPtr.Zero, IntPtr.Zero);
+                         espeakCHARS_UTF8, IntPtr.Zero, IntPtr.Zero);
             return _collect.ToArray();
         }
         finally { _collect = null; _abort = null; }
