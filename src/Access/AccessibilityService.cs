@@ -479,8 +479,8 @@ public sealed class AccessibilityService : IDisposable
             int end = _caretOffset, p = end;
             while (p > 0 && char.IsWhiteSpace(_caretLine[p - 1])) p--;
             while (p > 0 && !char.IsWhiteSpace(_caretLine[p - 1])) p--;
-            string word2 = _caretLine[p..end].Trim();
-            if (word2.Length > 0) _speech.Speak(word2);
+            string deletedWord = _caretLine[p..end].Trim();
+            if (deletedWord.Length > 0) _speech.Speak(deletedWord);
         }
         else _speech.SpeakChar(_caretLine[_caretOffset - 1]);
     }
