@@ -195,7 +195,7 @@ public sealed class SpeechManager : IDisposable
                 break;
             case CapitalMode.Pitch:
                 // Example: pitch 80 plus 30 is capped at 100. In this branch nothing is posted
-                // outside Speech mode.
+                // outside Talk mode.
                 if (_engine?.SupportsPitch == true)
                 {
                     if (interrupt) Cancel();

@@ -152,7 +152,7 @@ namespace Fener.UI
 
         private void SpeechToggle_Click(object sender, RoutedEventArgs e)
         {
-            // Checking the box always restores Full mode, even if Beeps was in use before.
+            // Checking the box always restores Talk mode, even if Beeps was in use before.
             // UpdateStatus then picks up the change through PropertyChanged, and only turning
             // speech on is announced.
             _host.Settings.SpeechMode = SpeechToggle.IsChecked == true ? SpeechMode.Talk : SpeechMode.Off;
