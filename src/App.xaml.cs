@@ -63,7 +63,7 @@ namespace Fener
 
             // The welcome window takes priority. Otherwise the control center opens on a manual
             // launch, but not when started with --autostart, which leaves only the tray.
-            var fromAutostart = System.Linq.Enumerable.Contains(e.Args, "--autostart");
+            var fromAutostart = e.Args.Contains("--autostart");
             if (_host.Settings.ShowWelcome)
             {
                 new WelcomeWindow(_host).Show();

@@ -34,7 +34,7 @@ public sealed class OneCoreEngine : ISpeechEngine
                 .OrderByDescending(v => v.Language.StartsWith("tr", StringComparison.OrdinalIgnoreCase))
                 .ThenBy(v => v.DisplayName)
                 .Select(v => new VoiceInfo(v.Id, v.DisplayName, true,
-                    (v.Gender == Windows.Media.SpeechSynthesis.VoiceGender.Female ? "Kadın" : "Erkek") + " · " + v.Language))
+                    (v.Gender == VoiceGender.Female ? "Kadın" : "Erkek") + " · " + v.Language))
                 .ToList();
         }
         catch (Exception ex) { Log.Error("OneCore sesleri listelenemedi", ex); return Array.Empty<VoiceInfo>(); }
